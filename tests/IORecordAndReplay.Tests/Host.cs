@@ -60,10 +60,16 @@ namespace IORecordAndReplay.Tests
             Simulation.Reset();
         }
 
-        /// <summary>Records a new recording from one connected server's variables while it writes the values.</summary>
+        /// <summary>Each recorded value with its simulation time and its variable's name.</summary>
+        public static (double Time, string Variable, object Value)[] Values(IORecording recording) =>
+            recording.RecordedValues.Select(v => (v.SimulationTime, recording.RecordedVariables[v.SimulationVariableIndex].Name, v.Value)).ToArray();
+
+        /// <summary>
+        /// Records a new recording while the servers write the values; a new connected server serves the variables that the world doesn't have yet.
+        /// </summary>
         public IORecording Record(params (double Time, string Variable, object Value)[] writes)
         {
-            AddServer(true, true, VariableGroupDataDirection.SimulationInput, writes.Select(w => w.Variable).Distinct().ToArray());
+            AddServer(true, true, VariableGroupDataDirection.SimulationInput, writes.Select(w => w.Variable).Where(v => !World.HasVariable(v)).Distinct().ToArray());
             Panel.CreateNewRecording();
             Panel.SetRecordMode();
             RunWithServerWrites(writes);
