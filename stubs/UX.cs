@@ -9,9 +9,8 @@ using System.Windows.Controls;
 
 namespace VisualComponents.UX.Shared
 {
-    public interface IDockableScreen : INotifyPropertyChanged
+    public interface IDockableScreen
     {
-        string DisplayName { get; }
     }
 
     public enum DesiredPaneLocation
@@ -19,7 +18,7 @@ namespace VisualComponents.UX.Shared
         TabsBottom
     }
 
-    public class DockableScreen : IDockableScreen
+    public class DockableScreen : IDockableScreen, INotifyPropertyChanged
     {
         public DesiredPaneLocation PaneLocation { get; set; }
         public Orientation PaneOrientation { get; set; }
