@@ -115,9 +115,10 @@ namespace IORecordAndReplay
         private void ScheduleCallback(double simTime, List<ValueRecord> values)
         {
             var secondsToNextCall = simTime - _simulation.Elapsed;
+            var valuesIterator = _valuesIterator;
             SimulationTimeCallback callbackFunc = currentSimTime =>
             {
-                if (_isReplaying)
+                if (_isReplaying && valuesIterator == _valuesIterator)
                 {
                     WriteValuesToSimulation(values);
                     _valuesBuffer.Clear();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Windows.Controls;
 using VisualComponents.Connectivity.Core;
 using VisualComponents.Create3D;
@@ -197,7 +198,17 @@ namespace IORecordAndReplay
             if (config == null)
                 return;
 
-            if (LoadRecordings(config, isSerializedAsBinary: true))
+            bool loaded;
+            try
+            {
+                loaded = LoadRecordings(config, isSerializedAsBinary: true);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is SerializationException)
+            {
+                loaded = LoadRecordings(config, isSerializedAsBinary: false);
+            }
+
+            if (loaded)
             {
                 log.Debug("Loaded IO recorder configuration from newly loaded layout");
                 if (layoutItem != null)

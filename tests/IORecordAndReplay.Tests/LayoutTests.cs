@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualComponents.Create3D;
@@ -50,6 +51,26 @@ namespace IORecordAndReplay.Tests
             Assert.Equal(recorded, Host.Values(loaded));
             Assert.True(host.Panel.DisabledModeSelected);
             Assert.Empty(host.World.LayoutItems);
+        }
+
+        [Fact]
+        public void LoadReadsTheXmlFormOfEarlierVersionsAndReportsAConfigurationItCannotRead()
+        {
+            var host = new Host();
+            var recording = host.Record((1, "Speed", 0.5));
+            var item = Assert.Single(host.Application.SaveLayout());
+            var configuration = item.GetProperty("Configuration");
+            configuration.Value = SerializedConfiguration.SerializeToXml(new SerializedConfiguration { Recordings = new List<IORecording> { recording } });
+            host.Application.CloseLayout();
+
+            host.Application.LoadLayout(new[] { item });
+            Assert.Equal(Host.Values(recording), Host.Values(Assert.Single(host.Panel.Recordings)));
+
+            host.Application.CloseLayout();
+            configuration.Value = Convert.ToBase64String(new byte[] { 1, 2, 3 });
+            host.Application.LoadLayout(new[] { item });
+            Assert.Empty(host.Panel.Recordings);
+            Assert.Equal("IO recorder: Error: Layout contained IO recorder configuration but loading it failed.", host.Console.Last());
         }
 
         [Fact]

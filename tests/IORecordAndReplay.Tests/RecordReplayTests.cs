@@ -95,6 +95,22 @@ namespace IORecordAndReplay.Tests
         }
 
         [Fact]
+        public void ReplayStartedAgainWhileItsCallbackIsPendingWritesEachValueAtItsTime()
+        {
+            var host = new Host();
+            var recording = host.Record((1, "Speed", 0.5), (2, "Speed", 0.0));
+            host.Panel.SetDisabledMode();
+            var replayer = new IOReplayer(host.Application);
+            replayer.StartReplay(recording);
+            host.Simulation.Run(0.5);
+            replayer.StopReplay();
+            replayer.StartReplay(recording);
+
+            host.Simulation.Run(1);
+            Assert.Equal(0.5, host.World.GetValue("Speed"));
+        }
+
+        [Fact]
         public void OutputMessagesGoToTheConsoleUnlessDisabled()
         {
             var host = new Host();
