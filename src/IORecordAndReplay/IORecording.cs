@@ -21,8 +21,8 @@ namespace IORecordAndReplay
         {
             if (KnownTypes == null)
             {
-                var connectivityAssembiltAssembly = typeof(IConnectivityCore).Assembly;
-                var connectivityCoreClass = connectivityAssembiltAssembly.GetType("VisualComponents.Connectivity.Core.ConnectivityCore");
+                var connectivityCoreAssembly = typeof(IConnectivityCore).Assembly;
+                var connectivityCoreClass = connectivityCoreAssembly.GetType("VisualComponents.Connectivity.Core.ConnectivityCore");
                 MethodInfo getKnownTypeMethodInfo = connectivityCoreClass.GetMethod("GetKnownTypes", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 var knownTypes = (IEnumerable<Type>)getKnownTypeMethodInfo.Invoke(null, null);
                 KnownTypes = new List<Type>(knownTypes);
