@@ -139,8 +139,6 @@ namespace IORecordAndReplay
 
         private void WriteValuesToSimulation(List<ValueRecord> values)
         {
-            var simTime = _simulation.Elapsed;
-            
             foreach(var rv in values)
             {
                 if (rv.Variable is InvalidSimulationVariable) continue;
